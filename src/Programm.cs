@@ -145,8 +145,8 @@ internal class Infobereich : ApplicationContext
     symbol.Visible = true;
 
     var start = new ProcessStartInfo(
-      Path.Combine(Programm.Ordner, "node\\node.exe"),
-      "\"" + Path.Combine(Programm.Ordner, "lokal\\dienst.mjs") + "\" --ziel " + befehl + " --infobereich");
+      Path.Combine(Programm.Ordner, "node", "node.exe"),
+      "\"" + Path.Combine(Programm.Ordner, "lokal", "dienst.mjs") + "\" --ziel " + befehl + " --infobereich");
     start.UseShellExecute = false;
     start.CreateNoWindow = true;
     // The service is ended through its standard input, so input must be redirected.
@@ -217,7 +217,7 @@ internal class Infobereich : ApplicationContext
     if (!beendenAngefordert && code != 0 && code != UPDATE) {
       string text = "LehrHub wurde unerwartet beendet.";
       try {
-        string protokoll = Path.Combine(Programm.Daten, "protokolle\\dienst-fehler.txt");
+        string protokoll = Path.Combine(Programm.Daten, "protokolle", "dienst-fehler.txt");
         if (File.Exists(protokoll)) {
           text = File.ReadAllText(protokoll, Encoding.UTF8).Trim();
         }
