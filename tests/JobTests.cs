@@ -13,11 +13,13 @@ public class JobTests
   private static readonly Mutex Sitzung = new Mutex(true, @"Local\LehrHub-Infobereich");
   private readonly string basis = Path.Combine(Path.GetTempPath(), "lehrhub-" + Guid.NewGuid().ToString("N"));
   private readonly string daten;
+  private readonly string pid;
 
   public JobTests()
   {
     Environment.SetEnvironmentVariable("LEHRHUB_BASIS", basis);
     daten = Programm.Daten;
+    pid = Path.Combine(daten, "infobereich.pid");
   }
 
   private static int Main(string befehl)
@@ -44,8 +46,6 @@ public class JobTests
     return File.Exists(datei) ? File.ReadAllText(datei) : "";
   }
 
-  private string Pid { get { return Path.Combine(daten, "infobereich.pid"); } }
-
   // Closes the error box with xdotool until the program ends, and returns its exit code.
   private static int SchliesseFehlerbox(Process programm)
   {
@@ -63,7 +63,7 @@ public class JobTests
   public void J1_J2_J4_SitzungNimmtAuftraegeAn()
   {
     using (var programm = Starte(Programm.Ordner, "wiederherstellen")) {
-      Warte(() => File.Exists(Pid) && Protokoll().Contains("geöffnet: wiederherstellen"));
+      Warte(() => File.Exists(pid) && Protokoll().Contains("geöffnet: wiederherstellen"));
       Assert.Equal(0, Main("oeffnen"));
       Warte(() => Protokoll().Contains("geöffnet: oeffnen"));
       Assert.Equal(0, Main("sichern"));
@@ -71,7 +71,7 @@ public class JobTests
       Assert.Equal(0, Main("beenden"));
       Assert.True(programm.WaitForExit(20000));
       Assert.Equal(0, programm.ExitCode);
-      Assert.False(File.Exists(Pid));
+      Assert.False(File.Exists(pid));
     }
   }
 
@@ -128,7 +128,7 @@ public class JobTests
     wache.Start();
     Application.Run(schalter);
     wache.Stop();
-    Assert.False(File.Exists(Pid));
+    Assert.False(File.Exists(pid));
     Assert.Equal(0, schalter.Ergebnis);
   }
 
@@ -136,10 +136,10 @@ public class JobTests
   public void J7_DienstfehlerZeigtBoxUndGibtCodeWeiter()
   {
     using (var programm = Starte(Programm.Ordner, "")) {
-      Warte(() => File.Exists(Pid) && Protokoll().Contains("geöffnet: oeffnen"));
+      Warte(() => File.Exists(pid) && Protokoll().Contains("geöffnet: oeffnen"));
       Programm.SchreibeAuftrag("unbekannt");
       Assert.Equal(1, SchliesseFehlerbox(programm));
-      Assert.False(File.Exists(Pid));
+      Assert.False(File.Exists(pid));
     }
   }
 

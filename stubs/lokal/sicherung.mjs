@@ -4,8 +4,8 @@ import fs from "node:fs";
 import os from "node:os";
 import path from "node:path";
 
-// The same folders as Programm.Daten.
-const basis = process.env.LEHRHUB_BASIS || path.join(process.env.LOCALAPPDATA ||
+// The same folders as Programm.Daten under Mono.
+const basis = process.env.LEHRHUB_BASIS || path.join(
   process.env.XDG_DATA_HOME || path.join(os.homedir(), ".local", "share"), "LehrHub");
 export const daten = path.join(basis, "daten");
 
