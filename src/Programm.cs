@@ -41,11 +41,11 @@ internal static class Programm
     // Läuft bereits eine Sitzung, übernimmt sie die Datensicherung;
     // sonst läuft die Sicherung unsichtbar.
     if (befehl == "sichern") {
-      bool vorhanden;
+      bool neu;
       // The mutex is opened only to test whether it already exists, then released at once; an
       // existing one means a session runs and should take the backup request.
-      using (new Mutex(false, SPERRE, out vorhanden)) { }
-      if (!vorhanden) {
+      using (new Mutex(false, SPERRE, out neu)) { }
+      if (!neu) {
         SchreibeAuftrag("sicherung");
         return 0;
       }
