@@ -78,7 +78,7 @@ internal static class Programm
       Application.Run(schalter);
       return schalter.Ergebnis;
     } finally {
-      if (mutex != null) mutex.Dispose();
+      mutex.Dispose();
     }
   }
 
