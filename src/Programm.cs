@@ -229,8 +229,8 @@ internal class Infobereich : ApplicationContext
 
   private static void Fehler(string text)
   {
-    System.Windows.Forms.MessageBox.Show(text, "LehrHub",
-      System.Windows.Forms.MessageBoxButtons.OK,
-      System.Windows.Forms.MessageBoxIcon.Hand);
+    MessageBox.Show(text, "LehrHub",
+      MessageBoxButtons.OK,
+      MessageBoxIcon.Hand);
   }
 }
